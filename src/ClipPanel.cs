@@ -224,7 +224,7 @@ internal sealed class ClipPanel : Form
             HidePanel();
     }
 
-    internal void ShowPanel(string reason, string? view)
+    internal void ShowPanel(string reason, string? view = null)
     {
         Rectangle area = Screen.FromPoint(Cursor.Position).WorkingArea;
         Width = Math.Min(Width, area.Width - 24);
