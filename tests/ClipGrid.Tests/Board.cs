@@ -71,19 +71,19 @@ sealed class Board : IDisposable
         }
     }
 
-    // Polls until the script gives the expected answer, and returns the last one.
+    // Polls until the page is there and the script gives the expected answer; returns the last one.
     public async Task<string> WaitFor(string js, Func<string, bool> ok, int ms = 30000)
     {
         string got = "";
         for (var sw = System.Diagnostics.Stopwatch.StartNew(); sw.ElapsedMilliseconds < ms; await Task.Delay(200))
-            if (ok(got = await Eval(js))) break;
+            if ((got = await Eval(js)) != "null" && ok(got)) break;
         return got;
     }
 
     // The cards' texts, newest first, once there are this many.
     public Task<string> Cards(int n) => WaitFor(
         "[...document.querySelectorAll('#grid .card .txt')].map(c => c.textContent).join('|')",
-        s => s != "null" && s.Length > 0 && s.Split('|').Length == n);
+        s => s.Length > 0 && s.Split('|').Length == n);
 
     public static async Task<T> Until<T>(Func<T> read, Func<T, bool> ok, int ms = 15000)
     {

@@ -43,4 +43,44 @@ public class BoardTests
             Assert.Equal(t, await Board.Until(() => Board.On(Clipboard.GetText), s => s == t));
         }
     }
+
+    [Fact]
+    public async Task DamagedStateIsSetAsideAndItsBackupOffered()
+    {
+        string data = Path.Combine(Path.GetTempPath(), "cg-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(data);
+        File.WriteAllText(Path.Combine(data, "state.json"), "{\"clips\":[{\"t\":\"half");
+        File.WriteAllText(Path.Combine(data, "state.backup.json"), "{\"clips\":[{\"id\":1,\"t\":\"kept\"}]}");
+        using var b = new Board(data);
+        Assert.Equal("false", await b.WaitFor("document.querySelector('#restore').hidden", s => s == "false"));
+        Assert.Single(Directory.GetFiles(data, "state.damaged-*.json"));
+        await b.Eval("document.querySelector('#restoreYes').click()");
+        Assert.Equal("kept", await b.Cards(1));
+    }
+
+    [Fact]
+    public async Task ImportKeepsPicturesUnderNewNamesAndDropsTheRest()
+    {
+        using var b = new Board();
+        string png;
+        using (var bmp = new Bitmap(4, 4))
+        using (var ms = new MemoryStream())
+        {
+            bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+            png = Convert.ToBase64String(ms.ToArray());
+        }
+        string file = Path.Combine(b.Data, "shared.clipgrid");
+        File.WriteAllText(file, new JsonObject
+        {
+            ["clips"] = new JsonArray(
+                new JsonObject { ["img"] = new JsonObject { ["f"] = "a.png", ["data"] = png } },
+                new JsonObject { ["img"] = new JsonObject { ["f"] = "b.png", ["data"] = "bm90IGEgcGljdHVyZQ==" } },
+                new JsonObject { ["t"] = "words" }),
+        }.ToJsonString());
+        Board.On(() => b.Panel.ImportBoard(file));
+        Assert.Equal("1", await b.WaitFor("document.querySelectorAll('#grid .card img').length", s => s == "1"));
+        Assert.Equal("words", await b.Eval("document.querySelector('#grid .card:not(:has(img)) .txt').textContent"));
+        string saved = Assert.Single(Directory.GetFiles(Path.Combine(b.Data, "images")));
+        Assert.NotEqual("a.png", Path.GetFileName(saved));
+    }
 }

@@ -50,7 +50,7 @@ public class HostTests
     }
 
     [Fact]
-    public void CopyLeavesExactlyThatOnTheClipboard()
+    public async Task CopyLeavesExactlyThatOnTheClipboard()
     {
         using var b = new Board();
         using (var bmp = new Bitmap(8, 8)) bmp.Save(HostForm.SafeImagePath("pic.png"), ImageFormat.Png);
@@ -63,8 +63,10 @@ public class HostTests
         // Mono can't hand a picture back to its own process, only tell that one is there.
         Assert.True(Write(new JsonObject { ["img"] = new JsonObject { ["f"] = "pic.png" } }));
         Assert.True(Board.On(Clipboard.ContainsImage));
-        Assert.False(Write(new JsonObject { ["img"] = new JsonObject { ["f"] = "gone.png" } }));
-        Assert.NotEqual("", HostForm.LastError);
+        // A picture that is gone can't be copied, and the page hears so.
+        await b.WaitFor("typeof chrome.webview", s => s == "object");
+        await b.Eval("chrome.webview.postMessage(JSON.stringify({ cmd: 'copy', img: { f: 'gone.png' } }))");
+        Assert.Equal("Could not copy", await b.WaitFor("document.querySelector('#note').textContent", s => s != ""));
     }
 
     [Fact]
