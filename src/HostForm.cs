@@ -21,6 +21,8 @@ internal sealed class HostForm : Form
 
     internal static string LastError = "";
 
+    private static readonly int _ownPid = Process.GetCurrentProcess().Id;
+
     internal JsonObject Settings = new();
 
     private readonly ClipPanel _panel;
@@ -99,7 +101,7 @@ internal sealed class HostForm : Form
     {
         if (hwnd == 0) return;
         N.GetWindowThreadProcessId(hwnd, out uint pid);
-        if (pid == Process.GetCurrentProcess().Id) return;
+        if (pid == _ownPid) return;
         var cls = new StringBuilder(64);
         N.GetClassName(hwnd, cls, cls.Capacity);
         if (cls.ToString() is "Shell_TrayWnd" or "Shell_SecondaryTrayWnd" or "NotifyIconOverflowWindow") return;
@@ -128,7 +130,7 @@ internal sealed class HostForm : Form
         try
         {
             if (Clipboard.ContainsData("ExcludeClipboardContentFromMonitorProcessing")) return;
-            var clip = new JsonObject { ["type"] = "clip" };
+            var clip = new JsonObject();
             if (Clipboard.ContainsFileDropList())
                 clip["files"] = new JsonArray([.. Clipboard.GetFileDropList().Cast<string>().Select(f => (JsonNode?)f)]);
             else if (Clipboard.ContainsImage())
@@ -138,14 +140,20 @@ internal sealed class HostForm : Form
             }
             else if (Clipboard.ContainsText()) clip["t"] = Clipboard.GetText();
             else return;
-            clip["src"] = src;
-            clip["at"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            _panel.Emit(clip);
+            EmitClip(clip, src);
         }
         catch (Exception ex)
         {
             Log.Write("record: " + ex.Message);
         }
+    }
+
+    private void EmitClip(JsonObject clip, string src)
+    {
+        clip["type"] = "clip";
+        clip["src"] = src;
+        clip["at"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        _panel.Emit(clip);
     }
 
     private static string SaveImage(Image img)
@@ -232,9 +240,9 @@ internal sealed class HostForm : Form
         items.Clear();
         foreach (JsonNode? item in m["items"] as JsonArray ?? [])
         {
-            string id = item?["id"]?.ToJsonString() ?? "null";
+            JsonNode? id = item?["id"];
             items.Add(item?["label"]?.GetValue<string>() ?? "", null,
-                (_, _) => _panel.Emit(new JsonObject { ["type"] = "menu", ["id"] = JsonNode.Parse(id) }));
+                (_, _) => _panel.Emit(new JsonObject { ["type"] = "menu", ["id"] = id?.DeepClone() }));
         }
         if (items.Count > 0) items.Add(new ToolStripSeparator());
         items.Add("Open", null, (_, _) => ShowPanel("tray", null));
@@ -263,11 +271,7 @@ internal sealed class HostForm : Form
             {
                 string f;
                 using (Image img = Image.FromFile(path)) f = SaveImage(img);
-                _panel.Emit(new JsonObject
-                {
-                    ["type"] = "clip", ["img"] = new JsonObject { ["f"] = f }, ["src"] = "Screenshots",
-                    ["at"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
-                });
+                EmitClip(new JsonObject { ["img"] = new JsonObject { ["f"] = f } }, "Screenshots");
                 return;
             }
             catch (Exception)

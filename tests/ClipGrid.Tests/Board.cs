@@ -37,7 +37,7 @@ sealed class Board : IDisposable
 
     public Board(string? data = null)
     {
-        Data = data ?? Path.Combine(Path.GetTempPath(), "cg-" + Guid.NewGuid().ToString("N"));
+        Data = data ?? NewFolder();
         Environment.SetEnvironmentVariable("CLIPGRID_DATA", Data);
         Environment.SetEnvironmentVariable("CLIPGRID_FRESH_WEB", "1");
         Host = On(() =>
@@ -49,6 +49,8 @@ sealed class Board : IDisposable
         // The host keeps its board to itself; a hidden form is not among the open ones.
         Panel = (ClipPanel)typeof(HostForm).GetField("_panel", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Host)!;
     }
+
+    public static string NewFolder() => Path.Combine(Path.GetTempPath(), "cg-" + Guid.NewGuid().ToString("N"));
 
     public static T On<T>(Func<T> f) => (T)Ui.Invoke(f);
 

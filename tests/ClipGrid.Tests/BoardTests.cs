@@ -47,7 +47,7 @@ public class BoardTests
     [Fact]
     public async Task DamagedStateIsSetAsideAndItsBackupOffered()
     {
-        string data = Path.Combine(Path.GetTempPath(), "cg-" + Guid.NewGuid().ToString("N"));
+        string data = Board.NewFolder();
         Directory.CreateDirectory(data);
         File.WriteAllText(Path.Combine(data, "state.json"), "{\"clips\":[{\"t\":\"half");
         File.WriteAllText(Path.Combine(data, "state.backup.json"), "{\"clips\":[{\"id\":1,\"t\":\"kept\"}]}");

@@ -18,7 +18,7 @@ public class HostTests
     [Fact]
     public void SecondStartHandsOverToTheFirst()
     {
-        string home = Path.Combine(Path.GetTempPath(), "cg-" + Guid.NewGuid().ToString("N"));
+        string home = Board.NewFolder();
         using Process first = Start("--background", home);
         try
         {
