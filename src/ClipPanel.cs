@@ -158,10 +158,10 @@ internal sealed class ClipPanel : Form
                 BeginInvoke(LoadPage);
             };
             // Retry a page that never reached the host. The limit keeps a
-            // page that keeps failing from reloading forever.
+            // page that keeps failing from reloading forever. A link cancelled above is no failure.
             _core.NavigationCompleted += (_, e) =>
             {
-                if (e.IsSuccess || _reloads >= 3) return;
+                if (e.IsSuccess || e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled || _reloads >= 3) return;
                 Log.Write("page failed: " + e.WebErrorStatus);
                 _reloads++;
                 BeginInvoke(LoadPage);
@@ -451,13 +451,12 @@ internal sealed class ClipPanel : Form
         _busy = true;
         try
         {
-            // A cancelled dialog reports nothing to the page; neither does a failed write, caught
-            // below.
+            // A cancelled dialog reports nothing to the page; a failed write is reported below.
             if (dlg.ShowDialog(this) != DialogResult.OK) return;
             File.WriteAllText(dlg.FileName, board.ToJsonString(), new System.Text.UTF8Encoding(false));
             Emit(new JsonObject { ["type"] = "boardSaved" });
         }
-        catch { /* reported only on success */ }
+        catch { Emit(new JsonObject { ["type"] = "saveFailed" }); }
         finally { _busy = false; }
     }
 

@@ -92,11 +92,11 @@ internal sealed class SelfTest {
         var host = _panel.Host;
         bool wrote = host != null && host.WriteClipboard(new JsonObject { ["t"] = "ClipGrid clipboard test" });
         string back = "";
-        // Each read that throws waits 100 ms, and there are at most 10 tries. A read that returns
-        // empty text without throwing ends the loop with no wait.
+        // Each read that throws or returns empty text waits 100 ms, and there are at most 10 tries.
         for (int k = 0; k < 10 && back.Length == 0; k++) {
             try { back = Clipboard.GetText(); }
-            catch { await Task.Delay(100); }
+            catch { }
+            if (back.Length == 0) await Task.Delay(100);
         }
         Check("writes the clipboard", wrote && back == "ClipGrid clipboard test",
               wrote ? "read back: " + back : HostForm.LastError);
@@ -181,7 +181,7 @@ internal sealed class SelfTest {
             // Copy text and make sure it is recorded
             Clipboard.SetText("Meeting agenda for Thursday");
             await Task.Delay(900);
-            string found = await Eval("window.__lastSrc = (document.querySelector('#grid .card .src')||{}).textContent");
+            string found = await Eval("window.__lastSrc = (document.querySelector('#grid .card .src')||{}).textContent || ''");
             // A card is counted as recorded only if it has a source label and the newest card's
             // text holds the copied words.
             bool recorded = found.Length > 0

@@ -15,7 +15,7 @@ namespace Microsoft.Web.WebView2.Core
     enum CoreWebView2HostResourceAccessKind { Deny, Allow }
     enum CoreWebView2CapturePreviewImageFormat { Png }
     enum CoreWebView2ProcessFailedKind { BrowserProcessExited, RenderProcessExited }
-    enum CoreWebView2WebErrorStatus { Unknown }
+    enum CoreWebView2WebErrorStatus { Unknown, OperationCanceled }
 
     class CoreWebView2NavigationStartingEventArgs(string uri) : EventArgs
     {
@@ -23,10 +23,10 @@ namespace Microsoft.Web.WebView2.Core
         public bool Cancel { get; set; }
     }
 
-    class CoreWebView2NavigationCompletedEventArgs(bool ok) : EventArgs
+    class CoreWebView2NavigationCompletedEventArgs(bool ok, CoreWebView2WebErrorStatus status = CoreWebView2WebErrorStatus.Unknown) : EventArgs
     {
         public bool IsSuccess => ok;
-        public CoreWebView2WebErrorStatus WebErrorStatus => CoreWebView2WebErrorStatus.Unknown;
+        public CoreWebView2WebErrorStatus WebErrorStatus => status;
     }
 
     class CoreWebView2NewWindowRequestedEventArgs : EventArgs
@@ -268,6 +268,8 @@ namespace Microsoft.Web.WebView2.Core
             if (e.Cancel || _shut.Contains(frame))
             {
                 Call("Fetch.failRequest", new() { ["requestId"] = id, ["errorReason"] = "Aborted" }, "");
+                // As WebView2 does, a cancelled navigation completes as unsuccessful.
+                if (e.Cancel) NavigationCompleted?.Invoke(this, new(false, CoreWebView2WebErrorStatus.OperationCanceled));
                 return;
             }
             var uri = new Uri(url);

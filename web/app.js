@@ -14,7 +14,7 @@ const L = {
         ignore: 'Ignored apps', add: 'Add', shots: 'Add screenshots', board: 'Board', exp: 'Export board', imp: 'Import board',
         quit: 'Quit ClipGrid', keys: 'Shortcuts', kOpen: 'Open ClipGrid', kNext: 'Paste the next picked clip',
         restoreQ: 'Your saved board could not be read. A backup is available.', restore: 'Restore', copied: 'Copied',
-        copyFailed: 'Could not copy', saved: 'Board saved', noText: 'No text found', pic: 'Picture',
+        copyFailed: 'Could not copy', saved: 'Board saved', saveFailed: 'Board not saved', noText: 'No text found', pic: 'Picture',
         badBoard: 'Not a ClipGrid board', empty: 'Copy something and it shows up here.',
     },
     ar: {
@@ -25,7 +25,7 @@ const L = {
         ignore: 'التطبيقات المتجاهلة', add: 'إضافة', shots: 'إضافة لقطات الشاشة', board: 'اللوحة', exp: 'تصدير اللوحة',
         imp: 'استيراد لوحة', quit: 'إنهاء ClipGrid', keys: 'الاختصارات', kOpen: 'فتح ClipGrid', kNext: 'لصق المقطع المحدد التالي',
         restoreQ: 'تعذرت قراءة اللوحة المحفوظة. تتوفر نسخة احتياطية.', restore: 'استعادة', copied: 'تم النسخ',
-        copyFailed: 'تعذر النسخ', saved: 'تم حفظ اللوحة', noText: 'لم يُعثر على نص', pic: 'صورة',
+        copyFailed: 'تعذر النسخ', saved: 'تم حفظ اللوحة', saveFailed: 'تعذر حفظ اللوحة', noText: 'لم يُعثر على نص', pic: 'صورة',
         badBoard: 'ليس ملف لوحة ClipGrid', empty: 'انسخ أي شيء وسيظهر هنا.',
     },
 };
@@ -282,6 +282,7 @@ const on = {
         changed();
     },
     boardSaved() { note(T.saved); },
+    saveFailed() { note(T.saveFailed); },
     hotkey(m) {
         if (!(init.shortcuts || []).some(s => s.id == m.id && s.next)) return;
         let c;

@@ -9,6 +9,10 @@ public class BoardTests
         b.Clip("first");
         b.Clip("second");
         Assert.Equal("second|first", await b.Cards(2));
+        // An outside link is refused, and the board stays as it is rather than loading again.
+        await b.Eval("window.stay = 1; location.href = 'https://example.com/'");
+        await Task.Delay(1500);
+        Assert.Equal("1", await b.Eval("window.stay"));
     }
 
     [Fact]
