@@ -234,7 +234,7 @@ internal sealed class ClipPanel : Form
         Show();
         // A tray or hotkey call arrives while another app is in front, so plain Activate alone may
         // only flash the taskbar.
-        N.ForceForeground(Handle);
+        NativeMethods.ForceForeground(Handle);
         Activate();
         _web.Focus();
         var show = new JsonObject { ["type"] = "show", ["reason"] = reason };

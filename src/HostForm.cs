@@ -15,8 +15,10 @@ internal sealed class HostForm : Form
 {
     internal static readonly Shortcut[] Shortcuts =
     [
-        new("open", "Alt+V", N.MOD_CONTROL | N.MOD_ALT | N.MOD_NOREPEAT, 0x56, false),
-        new("next", "Alt+N", N.MOD_CONTROL | N.MOD_ALT | N.MOD_NOREPEAT, 0x4E, true),
+        new("open", "Alt+V",
+            NativeMethods.MOD_CONTROL | NativeMethods.MOD_ALT | NativeMethods.MOD_NOREPEAT, 0x56, false),
+        new("next", "Alt+N",
+            NativeMethods.MOD_CONTROL | NativeMethods.MOD_ALT | NativeMethods.MOD_NOREPEAT, 0x4E, true),
     ];
 
     internal static string LastError = "";
@@ -28,7 +30,7 @@ internal sealed class HostForm : Form
     private readonly ClipPanel _panel;
     private readonly NotifyIcon? _tray;
     // Kept in a field: native code calls it for as long as the hook lives.
-    private readonly N.WinEventProc _onForeground;
+    private readonly NativeMethods.WinEventProc _onForeground;
     private IntPtr _hook;
     private IntPtr _lastApp;
     private uint? _ownSequence;
@@ -64,19 +66,20 @@ internal sealed class HostForm : Form
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e);
-        N.AddClipboardFormatListener(Handle);
+        NativeMethods.AddClipboardFormatListener(Handle);
         for (int i = 0; i < Shortcuts.Length; i++)
-            if (!N.RegisterHotKey(Handle, i + 1, Shortcuts[i].Mods, Shortcuts[i].Key))
+            if (!NativeMethods.RegisterHotKey(Handle, i + 1, Shortcuts[i].Mods, Shortcuts[i].Key))
                 Log.Write("hotkey taken: Ctrl+" + Shortcuts[i].Label);
-        _hook = N.SetWinEventHook(N.EVENT_SYSTEM_FOREGROUND, N.EVENT_SYSTEM_FOREGROUND, IntPtr.Zero,
-            _onForeground, 0, 0, N.WINEVENT_OUTOFCONTEXT);
+        _hook = NativeMethods.SetWinEventHook(NativeMethods.EVENT_SYSTEM_FOREGROUND,
+            NativeMethods.EVENT_SYSTEM_FOREGROUND, IntPtr.Zero, _onForeground, 0, 0,
+            NativeMethods.WINEVENT_OUTOFCONTEXT);
     }
 
     protected override void OnHandleDestroyed(EventArgs e)
     {
-        N.RemoveClipboardFormatListener(Handle);
-        for (int i = 0; i < Shortcuts.Length; i++) N.UnregisterHotKey(Handle, i + 1);
-        if (_hook != 0) N.UnhookWinEvent(_hook);
+        NativeMethods.RemoveClipboardFormatListener(Handle);
+        for (int i = 0; i < Shortcuts.Length; i++) NativeMethods.UnregisterHotKey(Handle, i + 1);
+        if (_hook != 0) NativeMethods.UnhookWinEvent(_hook);
         _hook = IntPtr.Zero;
         SyncShots(false);
         base.OnHandleDestroyed(e);
@@ -84,8 +87,9 @@ internal sealed class HostForm : Form
 
     protected override void WndProc(ref Message m)
     {
-        if (m.Msg == N.WM_CLIPBOARDUPDATE) Record();
-        else if (m.Msg == N.WM_HOTKEY && (int)m.WParam is int id && id >= 1 && id <= Shortcuts.Length)
+        if (m.Msg == NativeMethods.WM_CLIPBOARDUPDATE) Record();
+        else if (m.Msg == NativeMethods.WM_HOTKEY && (int)m.WParam is int id
+            && id >= 1 && id <= Shortcuts.Length)
         {
             Shortcut s = Shortcuts[id - 1];
             // A Next shortcut pastes without showing the board; the page knows what comes next.
@@ -100,10 +104,10 @@ internal sealed class HostForm : Form
     private void NoteApp(IntPtr hwnd)
     {
         if (hwnd == 0) return;
-        N.GetWindowThreadProcessId(hwnd, out uint pid);
+        NativeMethods.GetWindowThreadProcessId(hwnd, out uint pid);
         if (pid == _ownPid) return;
         var cls = new StringBuilder(64);
-        N.GetClassName(hwnd, cls, cls.Capacity);
+        NativeMethods.GetClassName(hwnd, cls, cls.Capacity);
         if (cls.ToString() is "Shell_TrayWnd" or "Shell_SecondaryTrayWnd" or "NotifyIconOverflowWindow") return;
         _lastApp = hwnd;
     }
@@ -112,7 +116,7 @@ internal sealed class HostForm : Form
     {
         try
         {
-            N.GetWindowThreadProcessId(hwnd, out uint pid);
+            NativeMethods.GetWindowThreadProcessId(hwnd, out uint pid);
             return pid == 0 ? "" : Process.GetProcessById((int)pid).ProcessName;
         }
         catch
@@ -124,8 +128,8 @@ internal sealed class HostForm : Form
     private void Record()
     {
         // Our own writes, concealed content (password managers) and ignored apps are skipped.
-        if (N.GetClipboardSequenceNumber() == _ownSequence) return;
-        string src = AppName(N.GetForegroundWindow());
+        if (NativeMethods.GetClipboardSequenceNumber() == _ownSequence) return;
+        string src = AppName(NativeMethods.GetForegroundWindow());
         if (_ignore.Contains(src)) return;
         try
         {
@@ -168,23 +172,23 @@ internal sealed class HostForm : Form
 
     internal void ShowPanel(string reason, string? view)
     {
-        NoteApp(N.GetForegroundWindow());
+        NoteApp(NativeMethods.GetForegroundWindow());
         _panel.ShowPanel(reason, view);
     }
 
     internal void HideAndReturn()
     {
         _panel.HidePanel();
-        if (_lastApp != 0) N.ForceForeground(_lastApp);
+        if (_lastApp != 0) NativeMethods.ForceForeground(_lastApp);
     }
 
     internal async Task PasteIntoLastAppAsync(bool stay)
     {
         if (!stay) _panel.HidePanel();
-        if (_lastApp != 0) N.ForceForeground(_lastApp);
+        if (_lastApp != 0) NativeMethods.ForceForeground(_lastApp);
         // The app needs a moment in front before it takes the keys.
         await Task.Delay(150);
-        N.SendPaste();
+        NativeMethods.SendPaste();
     }
 
     internal bool WriteClipboard(JsonObject m)
@@ -212,7 +216,7 @@ internal sealed class HostForm : Form
                 try { Clipboard.SetDataObject(data, true); break; }
                 catch (ExternalException) when (i < 10) { Thread.Sleep(50); }
             }
-            _ownSequence = N.GetClipboardSequenceNumber();
+            _ownSequence = NativeMethods.GetClipboardSequenceNumber();
             return true;
         }
         catch (Exception ex)

@@ -152,15 +152,15 @@ internal sealed class SelfTest {
     // a person would: the hotkey and the keyboard
     private static string NotepadText(Process np) {
         np.Refresh();
-        IntPtr e = N.FindWindowEx(np.MainWindowHandle, IntPtr.Zero, "Edit", null);
+        IntPtr e = NativeMethods.FindWindowEx(np.MainWindowHandle, IntPtr.Zero, "Edit", null);
         // Two window classes are tried, so the check works with either kind of Notepad edit box.
-        if (e == IntPtr.Zero) e = N.FindWindowEx(np.MainWindowHandle, IntPtr.Zero, "RichEditD2DPT", null);
+        if (e == IntPtr.Zero) e = NativeMethods.FindWindowEx(np.MainWindowHandle, IntPtr.Zero, "RichEditD2DPT", null);
         if (e == IntPtr.Zero) return "(no edit box)";
         // The text length is read first, and the buffer gets one extra slot for the terminator, so
         // the full text fits.
-        int n = (int)N.SendMessage(e, 0x000E, 0, 0);
+        int n = (int)NativeMethods.SendMessage(e, 0x000E, 0, 0);
         var sb = new StringBuilder(n + 1);
-        N.SendMessage(e, 0x000D, n + 1, sb);
+        NativeMethods.SendMessage(e, 0x000D, n + 1, sb);
         return sb.ToString();
     }
 
@@ -174,9 +174,9 @@ internal sealed class SelfTest {
             // This waits up to about 10 seconds (50 × 200 ms) for Notepad's main window. Refresh
             // is needed, or MainWindowHandle keeps its stale zero.
             for (int i = 0; i < 50 && np.MainWindowHandle == 0; i++) { await Task.Delay(200); np.Refresh(); }
-            N.ForceForeground(np.MainWindowHandle);
+            NativeMethods.ForceForeground(np.MainWindowHandle);
             await Task.Delay(800);
-            Check("Notepad opened for the test", np.MainWindowHandle != 0 && N.GetForegroundWindow() == np.MainWindowHandle, "");
+            Check("Notepad opened for the test", np.MainWindowHandle != 0 && NativeMethods.GetForegroundWindow() == np.MainWindowHandle, "");
 
             // Copy text and make sure it is recorded
             Clipboard.SetText("Meeting agenda for Thursday");
@@ -189,36 +189,36 @@ internal sealed class SelfTest {
             Check("a copy made in Notepad is recorded", recorded, "");
 
             // Ctrl+Alt+V opens the panel
-            N.Press(0x56, true, true, false);
+            NativeMethods.Press(0x56, true, true, false);
             await Task.Delay(1200);
             Check("Ctrl+Alt+V opens ClipGrid in front",
-                  _panel.Visible && N.GetForegroundWindow() == _panel.Handle, "");
+                  _panel.Visible && NativeMethods.GetForegroundWindow() == _panel.Handle, "");
 
             // Typing now goes to the search box, and the search narrows
-            N.TypeText("agenda");
+            NativeMethods.TypeText("agenda");
             await Task.Delay(700);
             string q = await Eval("document.querySelector('#q').value");
             Check("typing goes into the search box", q == "agenda", "");
             await Shot("4-typed-search.png");
 
             // Enter pastes the remembered clip into the editor
-            N.Press(0x0D);
+            NativeMethods.Press(0x0D);
             await Task.Delay(1200);
             Check("Enter pastes into Notepad",
                   NotepadText(np).Contains("Meeting agenda for Thursday"), NotepadText(np));
             Check("ClipGrid hides after pasting", !_panel.Visible, "");
 
             // Escape hides it and Notepad is in front again
-            N.Press(0x56, true, true, false);
+            NativeMethods.Press(0x56, true, true, false);
             await Task.Delay(1000);
-            N.Press(0x1B);
+            NativeMethods.Press(0x1B);
             await Task.Delay(700);
             Check("Escape hides it and Notepad is in front again",
-                  !_panel.Visible && N.GetForegroundWindow() == np.MainWindowHandle, "");
+                  !_panel.Visible && NativeMethods.GetForegroundWindow() == np.MainWindowHandle, "");
 
             // The card menu: clicking a card shows its options and pastes the
             // card it was opened on
-            N.Press(0x56, true, true, false);
+            NativeMethods.Press(0x56, true, true, false);
             await Task.Delay(1000);
             // The click point is offset into the second card, away from its edges, so it lands on
             // the card body. It is then mapped from page coordinates to screen coordinates.
@@ -228,41 +228,41 @@ internal sealed class SelfTest {
             // The text length is taken before the click. A bare click that shows the menu must not
             // change what Notepad holds.
             int before = NotepadText(np).Length;
-            N.Click(menuAt.X, menuAt.Y);
+            NativeMethods.Click(menuAt.X, menuAt.Y);
             await Task.Delay(800);
             string opens = await Eval("document.querySelectorAll('.menu').length");
             Check("clicking a card shows its options (nothing pasted yet)", opens == "1" && NotepadText(np).Length == before, NotepadText(np));
             string opt = await Eval("(() => { const r = document.querySelector('.menu button').getBoundingClientRect(); return Math.round(r.left + r.width / 2) + ',' + Math.round(r.top + r.height / 2); })()");
             var ox = opt.Split(',');
             var optAt = _panel.WebToScreen(int.Parse(ox[0]), int.Parse(ox[1]));
-            N.Click(optAt.X, optAt.Y);
+            NativeMethods.Click(optAt.X, optAt.Y);
             await Task.Delay(1200);
             Check("choosing Paste pastes it into Notepad", NotepadText(np).Length > before, NotepadText(np));
 
             // Ctrl+3 pastes the third card
-            N.Press(0x56, true, true, false);
+            NativeMethods.Press(0x56, true, true, false);
             await Task.Delay(1000);
             before = NotepadText(np).Length;
-            N.Press(0x33, true, false, false);
+            NativeMethods.Press(0x33, true, false, false);
             await Task.Delay(1200);
             Check("Ctrl+3 pastes the third card", NotepadText(np).Length > before, NotepadText(np));
 
             // Selection mode: pick two cards from the picture and paste them
             // together from the row above the grid
-            N.Press(0x56, true, true, false);
+            NativeMethods.Press(0x56, true, true, false);
             await Task.Delay(1000);
             await Eval("document.querySelector('#select').click(); [...document.querySelectorAll('#grid .card')].slice(0, 2).forEach(c => c.click()); document.querySelector('#selbar .btn.primary').click(); true");
             await Task.Delay(300);
             // Escape closes the panel after picking. Enter then goes to Notepad, so the pasted
             // clips start on a new line.
-            N.Press(0x1B);
+            NativeMethods.Press(0x1B);
             await Task.Delay(700);
-            N.Press(0x0D);
+            NativeMethods.Press(0x0D);
             await Task.Delay(300);
             before = NotepadText(np).Length;
-            N.Press(0x4E, true, true, false);
+            NativeMethods.Press(0x4E, true, true, false);
             await Task.Delay(900);
-            N.Press(0x4E, true, true, false);
+            NativeMethods.Press(0x4E, true, true, false);
             await Task.Delay(900);
             string txt = NotepadText(np);
             // Passing needs more than five new characters. The detail shows the text from just
