@@ -7,17 +7,17 @@ static class Saved
 {
     // Returns the saved state and its backup; a valid state file refreshes the backup,
     // a damaged one is moved aside under a timestamped name.
-    static internal (string Region, string Desktop) Load()
+    static internal (string State, string Backup) Load()
     {
         string dir = Program.DataDir;
-        string region = Path.Combine(dir, "state.json");
+        string file = Path.Combine(dir, "state.json");
         string backup = Path.Combine(dir, "state.backup.json");
-        string keep = "";
+        string stateText = "";
         try
         {
-            if (File.Exists(region))
+            if (File.Exists(file))
             {
-                keep = File.ReadAllText(region);
+                stateText = File.ReadAllText(file);
             }
         }
         catch
@@ -28,8 +28,8 @@ static class Saved
         bool valid = false;
         try
         {
-            valid = keep.Length > 0
-                && JsonNode.Parse(keep) is JsonObject;
+            valid = stateText.Length > 0
+                && JsonNode.Parse(stateText) is JsonObject;
         }
         catch
         {
@@ -38,32 +38,32 @@ static class Saved
         {
             if (valid)
             {
-                File.Copy(region, backup, true);
+                File.Copy(file, backup, true);
             }
-            else if (File.Exists(region))
+            else if (File.Exists(file))
             {
                 // The name carries whole seconds, so two damaged files set aside within one second
                 // overwrite each other.
-                File.Move(region, Path.Combine(dir,
+                File.Move(file, Path.Combine(dir,
                     $"state.damaged-{DateTimeOffset.UtcNow.ToUnixTimeSeconds()}.json"), true);
             }
         }
         catch
         {
         }
-        string desktop = "";
+        string backupText = "";
         try
         {
             if (File.Exists(backup))
             {
                 // The backup is read after the copy, so for a valid state both returned texts
                 // match.
-                desktop = File.ReadAllText(backup);
+                backupText = File.ReadAllText(backup);
             }
         }
         catch
         {
         }
-        return (valid ? keep : "", desktop);
+        return (valid ? stateText : "", backupText);
     }
 }
