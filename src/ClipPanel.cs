@@ -319,9 +319,9 @@ internal sealed class ClipPanel : Form
                     ["mod"] = "Ctrl+", ["imgBase"] = "https://img.clipgrid/",
                     ["ax"] = true, ["locale"] = System.Globalization.CultureInfo.CurrentUICulture.Name,
                     ["caps"] = caps,
-                    ["shortcuts"] = new JsonArray([.. HostForm.Shortcuts.Select(s => (JsonNode?)
+                    ["shortcuts"] = new JsonArray([.. HostForm.Shortcuts.Select(s =>
                         new JsonObject { ["id"] = s.Id, ["label"] = s.Label, ["next"] = s.Next })]),
-                    ["apps"] = new JsonArray([.. HostForm.RunningApps().Select(a => (JsonNode?)JsonValue.Create(a))]),
+                    ["apps"] = new JsonArray([.. HostForm.RunningApps().Select(a => JsonValue.Create(a))]),
                     ["state"] = saved, ["backup"] = backup,
                 };
                 // Marked ready before flushing, so messages sent during the flush post straight to

@@ -96,9 +96,8 @@ static class NativeMethods
     internal static void ForceForeground(IntPtr hwnd)
     {
         IntPtr current = GetForegroundWindow();
-        uint t;
-        uint wanted = GetWindowThreadProcessId(current, out t);
-        uint self = GetWindowThreadProcessId(hwnd, out t);
+        uint wanted = GetWindowThreadProcessId(current, out _);
+        uint self = GetWindowThreadProcessId(hwnd, out _);
         if (wanted != 0 && wanted != self)
         {
             AttachThreadInput(self, wanted, true);

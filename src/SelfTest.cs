@@ -158,7 +158,7 @@ internal sealed class SelfTest {
         if (e == IntPtr.Zero) return "(no edit box)";
         // The text length is read first, and the buffer gets one extra slot for the terminator, so
         // the full text fits.
-        int n = (int)NativeMethods.SendMessage(e, 0x000E, 0, 0);
+        int n = NativeMethods.SendMessage(e, 0x000E, 0, 0);
         var sb = new StringBuilder(n + 1);
         NativeMethods.SendMessage(e, 0x000D, n + 1, sb);
         return sb.ToString();
