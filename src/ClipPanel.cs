@@ -90,7 +90,7 @@ internal sealed class ClipPanel : Form
     }
 
     private static string WebDir =>
-        Path.Combine(AppPaths.ForCurrentUser(Program.Product).LocalDataDir, "web-1.0.10");
+        Path.Combine(AppPaths.ForCurrentUser(Program.Product).LocalDataDir, "web-" + Program.Version);
 
     private static string ExtractWeb()
     {
@@ -110,7 +110,7 @@ internal sealed class ClipPanel : Form
             using FileStream f = File.Create(dst);
             s.CopyTo(f);
         }
-        File.WriteAllText(marker, "1.0.10");
+        File.WriteAllText(marker, Program.Version);
         return dir;
     }
 
@@ -315,7 +315,7 @@ internal sealed class ClipPanel : Form
                 };
                 var init = new JsonObject
                 {
-                    ["type"] = "init", ["platform"] = "win", ["version"] = "1.0.10",
+                    ["type"] = "init", ["platform"] = "win", ["version"] = Program.Version,
                     ["mod"] = "Ctrl+", ["imgBase"] = "https://img.clipgrid/",
                     ["ax"] = true, ["locale"] = System.Globalization.CultureInfo.CurrentUICulture.Name,
                     ["caps"] = caps,

@@ -7,7 +7,7 @@ static class Program
     internal const string Version = "1.0.10";
 
     internal static readonly ProductInfo Product = new("ClipGrid", "ClipGrid", "clipgrid",
-        "1.0.10", "");
+        Version, "");
 
     /// <summary>
     /// CLIPGRID_DATA, when not blank, replaces the per-user folder. Every read creates the images

@@ -298,7 +298,7 @@ internal sealed class SelfTest {
         // guard makes sure the report is written and the exit code set only once.
         if (_done) return;
         _done = true;
-        _lines.Insert(0, $"ClipGrid 1.0.10 self-test, {DateTime.Now:yyyy-MM-dd HH:mm}");
+        _lines.Insert(0, $"ClipGrid {Program.Version} self-test, {DateTime.Now:yyyy-MM-dd HH:mm}");
         File.WriteAllLines(Path.Combine(_dir, "selftest-report.txt"), _lines);
         // The exit code is the failure count, so 0 means every check passed.
         Environment.ExitCode = _fails;
