@@ -1,11 +1,9 @@
 using System.IO;
 using System.Reflection;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using Valnovik.Common;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using Microsoft.Win32;
 
 namespace ClipGrid;
 

@@ -1,8 +1,3 @@
-using System.Text.Json;
-using Microsoft.Win32;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-
 namespace ClipGrid;
 
 /// <summary>
